@@ -8,6 +8,7 @@ namespace Ixdalin.Vms.Backend.VrmAuthPluginService.BvmsConfig
     using Ixdalin.Vms.Backend.VrmAuthPluginService.Service;
     using Ixdalin.Vms.Shared.WebServices.Contracts.DataAccess;
     using Ixdalin.Vms.Shared.WebServices.Contracts.Shared;
+    using Encoder = Ixdalin.Vms.Shared.WebServices.Contracts.DataAccess.Encoder;
 
     using log4net;
 
@@ -63,6 +64,10 @@ namespace Ixdalin.Vms.Backend.VrmAuthPluginService.BvmsConfig
                         }
 
                         var encoder = configScanResult.Entities[cameraEntity.ParentId] as Encoder;
+                        if (encoder != null && encoder.ParentId != vrmGuid)
+                        {
+                            continue;
+                        }
 
                         string networkAddress = string.Empty;
                         int videoInputNumber = 0;

@@ -276,7 +276,7 @@ namespace Ixdalin.Vms.Backend.VrmAuthPluginService.Service
             var serverAddress = new EndpointAddress(new UriBuilder(channelFactory.Endpoint.Address.Uri)
             {
                 Host = serverName
-            }.Uri, channelFactory.Endpoint.Address.Identity, channelFactory.Endpoint.Address.Headers);
+            }.Uri, channelFactory.Endpoint.Address.Identity, System.Linq.Enumerable.ToArray(channelFactory.Endpoint.Address.Headers));
 
             return channelFactory.CreateChannel(serverAddress);
         }

@@ -18,7 +18,7 @@ namespace Ixdalin.Vms.Backend.VrmAuthPluginService.Service
 
         protected override ChannelFactory<TChannel> CreateChannelFactory<TChannel>(string servicename, string ixdalinVmsIdentity)
         {
-            var endpointIdentity = EndpointIdentity.CreateDnsIdentity(ixdalinVmsIdentity);
+            var endpointIdentity = new DnsEndpointIdentity(ixdalinVmsIdentity);
             var remoteAddress = new EndpointAddress(new Uri(string.Format(BvmsServerUri, servicename)), endpointIdentity);
             var binding = new NetTcpBinding
             {
