@@ -11,6 +11,18 @@ namespace LunFormatter
     {
         static void Main(string[] args)
         {
+            MachineInfo machineInfo = new MachineInfo();
+            Logger.log(Logger.LogType.Info, String.Format("Machine: manufacturer {0}, model {1}, SKU {2}, OS {3}.",
+                machineInfo.Manufacturer, machineInfo.Model, machineInfo.SKU, machineInfo.OSName));
+
+            // Given the VRM password and IPv4 address, only prints the VRM's version, targets and LUNs.
+            if (args.Length == 2)
+            {
+                new GetWinTargetInfo(args[0], args[1]);
+                System.Threading.Thread.Sleep(5000);
+                return;
+            }
+
             TimeZoneManager timeZoneMan = new TimeZoneManager();
             timeZoneMan.SwitchToAuto();
 
