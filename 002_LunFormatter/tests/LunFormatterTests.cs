@@ -13,19 +13,19 @@ namespace LunFormatter.Tests
     {
         private const string Target = "target=iqn.test:tg0 10.10.10.11:3260\n";
 
-        /// <summary>Runs LunFormatter.exe against an in-process stand-in VRM built from the config.</summary>
-        private static int Run(string config, string arguments, out string output, out VrmServer.VrmServer server, int port = 17561)
+        /// <summary>Runs LunFormatter.exe, pointed at clientPort, against an in-process stand-in VRM on port 17561 built from the config.</summary>
+        private static int Run(string config, string arguments, out string output, out VrmServer.VrmServer server, int clientPort = 17561)
         {
             string configPath = Path.GetTempFileName();
             File.WriteAllText(configPath, "version=50000360\n" + config);
-            server = new VrmServer.VrmServer(configPath, port);
+            server = new VrmServer.VrmServer(configPath, 17561);
             server.Start();
             ProcessStartInfo startInfo = new ProcessStartInfo("mono", "\"" + typeof(Program).Assembly.Location + "\" " + arguments)
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true
             };
-            startInfo.EnvironmentVariables["RCPP_PORT"] = "17561";
+            startInfo.EnvironmentVariables["RCPP_PORT"] = clientPort.ToString();
             using (Process process = Process.Start(startInfo))
             {
                 output = process.StandardOutput.ReadToEnd();
@@ -51,9 +51,9 @@ namespace LunFormatter.Tests
         [InlineData("password=\n" + Target + "lun=1 2048 unformatted 2\n", 17561, CmdExitCode.NotAllLunsFormatted)]
         [InlineData("password=\n" + Target, 17561, CmdExitCode.NoLunFound)]
         [InlineData("password=\n", 17562, CmdExitCode.NoRcppServer)]
-        public void ErrorPathsBecomeExitCodes(string config, int port, CmdExitCode expected)
+        public void ErrorPathsBecomeExitCodes(string config, int clientPort, CmdExitCode expected)
         {
-            Assert.Equal((int)expected, Run(config, "", out string output, out VrmServer.VrmServer server, port));
+            Assert.Equal((int)expected, Run(config, "", out string output, out VrmServer.VrmServer server, clientPort));
         }
 
         [Fact]
