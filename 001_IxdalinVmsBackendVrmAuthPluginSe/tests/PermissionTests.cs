@@ -28,15 +28,15 @@ namespace Ixdalin.Vms.Backend.VrmAuthPluginService.Tests
         }
 
         [Fact]
-        public void OnlyTheVrmsCamerasInTheTreeGetTheirKeyAddressAndDirectives()
+        public void CamerasInTheLogicalTreeGetTheirKeyAddressAndDirectivesButNotTheOneOutsideIt()
         {
             var permissions = GetPermissions("operator", Vrm1);
 
-            // lines 1, 3..7 on the encoder, line 3 of the gateway; not line 2 (outside the tree) nor the camera of VRM 2
+            // lines 1, 3..7 on the encoder, line 3 of the gateway, line 1 of the other encoder in the tree; not line 2 (outside the tree)
             Assert.Equal(
-                new[] { "192.168.1.20/1", "192.168.1.20/3", "192.168.1.20/4", "192.168.1.20/5", "192.168.1.20/6", "192.168.1.20/7", "192.168.1.30:8756/3" },
+                new[] { "192.168.1.20/1", "192.168.1.20/3", "192.168.1.20/4", "192.168.1.20/5", "192.168.1.20/6", "192.168.1.20/7", "192.168.1.30:8756/3", "192.168.2.20/1" },
                 permissions.Select(p => p.CameraIdentifier + "/" + p.LineNumber).OrderBy(s => s));
-            Assert.Equal("11101011", Flags(permissions.Single(p => p.LineNumber == 1)));
+            Assert.Equal("11101011", Flags(permissions.Single(p => p.CameraIdentifier == "192.168.1.20" && p.LineNumber == 1)));
         }
 
         [Theory]

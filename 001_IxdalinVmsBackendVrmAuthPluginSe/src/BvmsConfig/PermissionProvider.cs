@@ -64,10 +64,6 @@ namespace Ixdalin.Vms.Backend.VrmAuthPluginService.BvmsConfig
                         }
 
                         var encoder = configScanResult.Entities[cameraEntity.ParentId] as Encoder;
-                        if (encoder != null && encoder.ParentId != vrmGuid)
-                        {
-                            continue;
-                        }
 
                         string networkAddress = string.Empty;
                         int videoInputNumber = 0;
