@@ -42,12 +42,20 @@ namespace Ixdalin.Vms.Backend.VrmAuthPluginService.Tests
         }
 
         [Fact]
-        public void LoggerConfigWritesTheLogIntoTheFolderGiven()
+        public void LoggerConfigWritesTheLogIntoTheFolderGivenAndKeepsFewEventsInMemory()
         {
             var folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
             Directory.CreateDirectory(folder);
 
             LoggerConfig.SetLoggingParams(LoggerConfig.LogLevel.Info, 7, folder);
+            var logger = log4net.LogManager.GetLogger(typeof(ConnectorTests));
+            for (var i = 0; i < 1500; i++)
+            {
+                logger.Info(i);
+            }
+
+            var memory = ((log4net.Repository.Hierarchy.Hierarchy)log4net.LogManager.GetRepository()).Root.Appenders.OfType<log4net.Appender.MemoryAppender>().Single();
+            Assert.InRange(memory.GetEvents().Length, 1, 1000);
             LoggerConfig.SetLoggingParams(LoggerConfig.LogLevel.Off, 7, folder);
 
             var log = Directory.GetFiles(folder, "BVMSAuthPlugin.log*").Single();

@@ -63,6 +63,17 @@ namespace Ixdalin.Vms.Backend.VrmAuthPluginService.Tests
         }
 
         [Fact]
+        public void AnEmptyEntityTypeFilterScansEveryEntity()
+        {
+            var scanner = new BvmsConfigScanner(new DataAccessService(Path.Combine(AppContext.BaseDirectory, "DataAccessService.json"), "operator"));
+
+            var everyType = scanner.ScanBvmsConfiguration(new[] { EntityTypeAll.Vrm, EntityTypeAll.Encoder, EntityTypeAll.Camera }).Entities.Keys;
+
+            Assert.NotEmpty(everyType);
+            Assert.Equal(everyType.OrderBy(id => id), scanner.ScanBvmsConfiguration(new EntityTypeAll[0]).Entities.Keys.OrderBy(id => id));
+        }
+
+        [Fact]
         public void AnUnknownVrmGivesNull()
         {
             Assert.Null(GetPermissions("operator", Guid.NewGuid()));

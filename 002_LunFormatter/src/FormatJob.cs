@@ -90,7 +90,13 @@ namespace LunFormatter
             m_softwareVersionReceived = false;
             m_jobState = JobState.Initial;
 
-            if (RcppServerAvailable())
+            if (m_ipV4 == null)
+            {
+                Logger.log(Logger.LogType.Error, "No network adapter holds the iSCSI address. LUNs won't be formatted.");
+                m_result = (int)CmdExitCode.NoLunFound;
+                m_jobState = JobState.Finished;
+            }
+            else if (RcppServerAvailable())
             {
                 StartISCSIDiscovery(new IscsiDiscoveryTracker(3));
             }
@@ -227,7 +233,7 @@ namespace LunFormatter
         {
             RcpOutputStream ros = new RcpOutputStream();
 
-            byte[] blockSize = System.BitConverter.GetBytes((long)1024 * 1024 * 1024); // 1GB
+            byte[] blockSize = System.BitConverter.GetBytes(1024 * 1024 * 1024); // 1GB, 4 bytes
             Array.Reverse(blockSize); // big endian
 
             if (!m_lunsInProgress.ContainsKey(volume.LunID))
@@ -371,6 +377,7 @@ namespace LunFormatter
                 else
                 {
                     Logger.log(Logger.LogType.Error, string.Format("No iscsi target found after {0} tries.", discoveryTracker.RetryCount));
+                    m_result = (int)CmdExitCode.NoLunFound;
                     Finish();
                 }
             }
@@ -383,7 +390,7 @@ namespace LunFormatter
                 FormatNextLun();
                 if ((m_activeFormateJobs == 0) && (m_formatQueue.Count == 0))
                 {
-                    Finish();
+                    CheckForRemainingLuns();
                 }
             }
         }

@@ -33,17 +33,18 @@ namespace LunFormatter
             m_rcpClient = new RcpClient(string.Format("srvadmin{0}@{1}", vrmPassword == string.Empty ? "" : ":" + vrmPassword, vrmIpv4), 0, 0);
             
             RcpOutputStream ros = new RcpOutputStream();
-            // POST request for VRM - STR_SPM_UPSTR_REQUEST_T
-            m_rcpClient.sendRequest(8000, OpCode.ConfigManagement_POST_Request, ros, RcppCB, null);
 
             byte[] ip = IPAddress.Parse(vrmIpv4).GetAddressBytes();
             Array.Reverse(ip, 0, ip.Length);
             m_serverip = BitConverter.ToUInt32(ip, 0);
 
-            // These fields form the payload of the GET below: four bytes of server address, then
-            // 64 zero bytes.
+            // These fields form the payload of the POST and the GET below: four bytes of server
+            // address, then 64 zero bytes.
             ros.writeULong(m_serverip);
             ros.write(new byte[64], 0, 64);
+
+            // POST request for VRM - STR_SPM_UPSTR_REQUEST_T
+            m_rcpClient.sendRequest(8000, OpCode.ConfigManagement_POST_Request, ros, RcppCB, null);
 
             // GET request for known targets - STR_SPM_UPSTR_REQUEST_T
             m_rcpClient.sendRequest(8000, OpCode.ConfigManagement_GET_Request, ros, RcppCB, null);

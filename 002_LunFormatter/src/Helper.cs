@@ -121,7 +121,8 @@ namespace LunFormatter
 
             try
             {
-                Collection<PSObject> results = PowerShell.Create()
+                using PowerShell powerShell = PowerShell.Create();
+                Collection<PSObject> results = powerShell
                     .AddCommand("Set-IscsiServerTarget")
                     .AddParameter("TargetName", targetName)
                     .AddParameter("Enable", isEnabled)

@@ -16,7 +16,7 @@ namespace LunFormatter
         protected int m_statusResponseCount;
         protected FormatJob m_currentFormatJob;
 
-        static byte[] s_BLOCKSIZE = System.BitConverter.GetBytes((long)1024 * 1024 * 1024); // 1GB
+        static byte[] s_BLOCKSIZE = System.BitConverter.GetBytes(1024 * 1024 * 1024).Reverse().ToArray(); // 1GB, 4 bytes big endian
 
         public IscsiTarget(String name, String url)
         {
@@ -64,7 +64,13 @@ namespace LunFormatter
         {
             m_statusResponseCount = 0;  // we should have only a single request ongoing. so if we reset the response counter after the request loop, we might miss a few responses and block forever.
             int retVal = 0;
-            byte[] ipAdr = Helper.GetIPV4Address().Address.GetAddressBytes();
+            var ipV4 = Helper.GetIPV4Address();
+            if (ipV4 == null)
+            {
+                Logger.log(Logger.LogType.Error, String.Format("{0}: no network adapter holds the iSCSI address, no format status requested.", this.Name));
+                return retVal;
+            }
+            byte[] ipAdr = ipV4.Address.GetAddressBytes();
 
             foreach (var volume in m_volumes)
             {

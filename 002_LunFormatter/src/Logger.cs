@@ -28,6 +28,7 @@ namespace LunFormatter
         /// </summary>
         private const int c_maxFileSize = 10 * 1024 * 1024;
         private const int c_maxFileCount = 5;
+        private const int c_maxOpenAttempts = 10;
         /// <summary>
         /// Fixed-width pattern for line timestamps and for the file name prefix; its length of 19
         /// characters is also how much of a file name is parsed back into a time.
@@ -158,7 +159,8 @@ namespace LunFormatter
         /// <summary>
         /// Closes any current writer, then opens the file, truncating it when append is false, and
         /// writes a header with the time and assembly version. A failed open is retried every 500
-        /// ms until it succeeds, while the caller still holds the lock.
+        /// ms, while the caller still holds the lock, up to c_maxOpenAttempts times; then lines go
+        /// to the console only until the next file is opened.
         /// </summary>
         private static void createLogFile(string logFileName, bool append)
         {
@@ -168,6 +170,7 @@ namespace LunFormatter
             }
 
             bool retry = true;
+            int attempts = 0;
 
             while (retry)
             {
@@ -182,6 +185,11 @@ namespace LunFormatter
                 }
                 catch
                 {
+                    if (++attempts == c_maxOpenAttempts)
+                    {
+                        m_logWriter = StreamWriter.Null;
+                        retry = false;
+                    }
                     System.Threading.Thread.Sleep(500);
                 }
             }
@@ -248,7 +256,7 @@ namespace LunFormatter
 
                     // get all files
                     DirectoryInfo tempDirLogFiles = new DirectoryInfo(logFileLocation);
-                    FileInfo[] logFiles = tempDirLogFiles.GetFiles();
+                    FileInfo[] logFiles = tempDirLogFiles.Exists ? tempDirLogFiles.GetFiles() : new FileInfo[0];
 
                     // filter our files from others
                     List<DateTime> logTimes = new List<DateTime>();
@@ -264,6 +272,8 @@ namespace LunFormatter
                         }
                     }
 
+                    logTimes.Sort();
+
                     // file name
                     string logFileName = getLogFileString(logFileLocation, now);
                     s_currentDataSize = 0;
@@ -274,10 +284,9 @@ namespace LunFormatter
                     // check file count
                     while (logTimes.Count > c_maxFileCount)
                     {
-                        // Deletes entries from the front, in the order the folder listing returned
-                        // them. A failed delete is ignored but still counts as removed. For
-                        // example, five old files plus the new one give six entries, so one file
-                        // is deleted.
+                        // Deletes entries from the front, the oldest first. A failed delete is
+                        // ignored but still counts as removed. For example, five old files plus the
+                        // new one give six entries, so one file is deleted.
                         logFileName = getLogFileString(logFileLocation, logTimes[0]);
                         logTimes.RemoveAt(0);
 

@@ -1,7 +1,7 @@
 /*
  * Runs the steps in a fixed order: automatic time zone, loopback adapter, the formatting job
  * awaited to its end, then adapter removal and time zone restore, so formatting runs with both
- * changes in place.
+ * changes in place. Removal and restore run even when a step before them throws.
  */
 using System;
 
@@ -27,16 +27,27 @@ namespace LunFormatter
             timeZoneMan.SwitchToAuto();
 
             NICManager virtualNICManager = new NICManager();
-            virtualNICManager.InstallVirtualAdapter();
-
-            // Running the formatting process
             FormatJob formatJob = new FormatJob();
-            formatJob.Start();
-            formatJob.WaitForExit();
+            try
+            {
+                virtualNICManager.InstallVirtualAdapter();
 
-            virtualNICManager.RemoveVirtualAdapter();
-            // Restoring timezone
-            timeZoneMan.Restore();
+                // Running the formatting process
+                formatJob.Start();
+                formatJob.WaitForExit();
+            }
+            finally
+            {
+                try
+                {
+                    virtualNICManager.RemoveVirtualAdapter();
+                }
+                finally
+                {
+                    // Restoring timezone
+                    timeZoneMan.Restore();
+                }
+            }
 
             Logger.log(Logger.LogType.Info, "Lun formatting has finshed. Exiting program.");
             // The job's result becomes the process exit code.

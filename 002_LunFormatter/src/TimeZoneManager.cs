@@ -18,8 +18,8 @@ namespace LunFormatter
         public static object GetRegistryValue(string value, string subKeyString, RegistryHive hive = RegistryHive.LocalMachine, RegistryView view = RegistryView.Registry64)
         {
             Object retVal = 0u;
-            RegistryKey key = RegistryKey.OpenBaseKey(hive, view);
-            RegistryKey subKey = key.CreateSubKey(subKeyString);
+            using RegistryKey key = RegistryKey.OpenBaseKey(hive, view);
+            using RegistryKey subKey = key.CreateSubKey(subKeyString);
 
             if (key != null)
             {
@@ -35,8 +35,8 @@ namespace LunFormatter
 
         public static void SetRegistryValue(Object data, string value, string subKeyString, RegistryValueKind valueKind = RegistryValueKind.DWord, RegistryHive hive = RegistryHive.LocalMachine, RegistryView view = RegistryView.Registry64)
         {
-            RegistryKey key = RegistryKey.OpenBaseKey(hive, view);
-            RegistryKey subKey = key.CreateSubKey(subKeyString);
+            using RegistryKey key = RegistryKey.OpenBaseKey(hive, view);
+            using RegistryKey subKey = key.CreateSubKey(subKeyString);
             if (key != null)
             {
                 subKey.SetValue(value, data, valueKind);

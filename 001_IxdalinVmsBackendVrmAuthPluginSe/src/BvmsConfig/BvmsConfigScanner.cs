@@ -27,9 +27,11 @@ namespace Ixdalin.Vms.Backend.VrmAuthPluginService.BvmsConfig
         {
             var scanResult = new BvmsConfigScanResult();
 
-            if (entityTypeFilter != null && entityTypeFilter.Count() > 0)
+            if (entityTypeFilter != null)
             {
-                RetrieveEntities(scanResult, entityTypeFilter, ChunkSizeForEntities);
+                // An empty filter fetches the entities of every type.
+                var entityTypes = entityTypeFilter.Any() ? entityTypeFilter : Enum.GetValues<EntityTypeAll>();
+                RetrieveEntities(scanResult, entityTypes, ChunkSizeForEntities);
             }
 
             var loggedInUsersGroup = GetLoggedInUsersGroup();

@@ -64,8 +64,8 @@ namespace Ixdalin.Vms.Backend.VrmAuthPluginService.BvmsConfig
 
                 // Sets the memory appender
                 // The current implementation is unused within the BVMSAuthPlugins.
-                // We should still support the appender to enable retrieving all log-messages programmatically.
-                var memory = new MemoryAppender();
+                // We should still support the appender to enable retrieving the latest log-messages programmatically.
+                var memory = new LatestEventsMemoryAppender();
                 memory.ActivateOptions();
                 log4NetHierarchy.Root.AddAppender(memory);
 
@@ -96,6 +96,24 @@ namespace Ixdalin.Vms.Backend.VrmAuthPluginService.BvmsConfig
         }
 
         #endregion
+
+        /// <summary>
+        /// A memory appender that starts over once it holds MaxEventCount events, so that it does not grow for as long as the service runs.
+        /// </summary>
+        private class LatestEventsMemoryAppender : MemoryAppender
+        {
+            private const int MaxEventCount = 1000;
+
+            protected override void Append(log4net.Core.LoggingEvent loggingEvent)
+            {
+                if (this.m_eventsList.Count >= MaxEventCount)
+                {
+                    this.Clear();
+                }
+
+                base.Append(loggingEvent);
+            }
+        }
 
         public enum LogLevel : ushort
         {

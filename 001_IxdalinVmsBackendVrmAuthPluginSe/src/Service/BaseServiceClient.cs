@@ -25,6 +25,8 @@ namespace Ixdalin.Vms.Backend.VrmAuthPluginService.Service
 
         private TContract service;
 
+        private ChannelFactory<TContract> channelFactory;
+
         private System.Version serviceVersion;
 
         private CommunicationState communicationState  = CommunicationState.Closed;
@@ -94,6 +96,7 @@ namespace Ixdalin.Vms.Backend.VrmAuthPluginService.Service
         public ClientConnectionState Connect(string serverAddress, Credentials credentials)
         {
             CheckAndThrowObjectDisposedException();
+            this.Disconnect();
 
             try
             {
@@ -200,7 +203,7 @@ namespace Ixdalin.Vms.Backend.VrmAuthPluginService.Service
 
             var localConnectionState = this.connectionState;
             CommunicationState localCommunicationState = CommunicationState.Faulted;
-            if (this.connectionState == ClientConnectionState.Authenticated)
+            if (this.service != null)
             {
                 try
                 {
@@ -253,6 +256,11 @@ namespace Ixdalin.Vms.Backend.VrmAuthPluginService.Service
 
                     throw;
                 }
+                finally
+                {
+                    this.channelFactory?.Abort();
+                    this.channelFactory = null;
+                }
             }
 
             this.connectionState = localConnectionState;
@@ -269,7 +277,7 @@ namespace Ixdalin.Vms.Backend.VrmAuthPluginService.Service
         private TContract GetService(string serverName, Credentials credentials,
     AuthApplicationType authApplicationType)
         {
-            var channelFactory = this.CreateChannelFactory<TContract>(serviceName, IxdalinVmsIdentity);
+            var channelFactory = this.channelFactory = this.CreateChannelFactory<TContract>(serviceName, IxdalinVmsIdentity);
             ClientCredentialsHelper.SetClientCredentials(channelFactory, authApplicationType, credentials);
 
 

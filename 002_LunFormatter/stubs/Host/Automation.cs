@@ -21,12 +21,14 @@ namespace System.Management.Automation
         public override string ToString() { return m_baseObject.ToString(); }
     }
 
-    public class PowerShell
+    public class PowerShell : IDisposable
     {
         private string m_command;
         private readonly StringBuilder m_arguments = new StringBuilder();
 
         public static PowerShell Create() { return new PowerShell(); }
+
+        public void Dispose() { }
 
         public PowerShell AddCommand(string cmdlet)
         {

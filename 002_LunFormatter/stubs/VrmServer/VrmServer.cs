@@ -22,6 +22,7 @@ namespace VrmServer
         public long SizeMB;
         public bool Formatted;
         public int FailingAttempts;
+        public int RefusedRequests;
     }
 
     public class VrmServer
@@ -29,6 +30,7 @@ namespace VrmServer
         private readonly TcpListener m_listener;
         private readonly string m_version;
         private readonly string m_password = "";
+        private int m_discoveryFailures;
         private readonly List<KeyValuePair<string, string>> m_targets = new List<KeyValuePair<string, string>>();
 
         public readonly List<Lun> Luns = new List<Lun>();
@@ -41,10 +43,11 @@ namespace VrmServer
                 string[] values = line.Substring(key.Length + 1).Split(' ');
                 if (key == "version") m_version = values[0];
                 if (key == "password") m_password = values[0];
+                if (key == "discoveryfailures") m_discoveryFailures = int.Parse(values[0]);
                 if (key == "target") m_targets.Add(new KeyValuePair<string, string>(values[0], values[1]));
                 if (key == "lun")
                 {
-                    Luns.Add(new Lun { Target = m_targets.Last().Key, Id = byte.Parse(values[0]), SizeMB = long.Parse(values[1]), Formatted = values[2] == "formatted", FailingAttempts = int.Parse(values[3]) });
+                    Luns.Add(new Lun { Target = m_targets.Last().Key, Id = byte.Parse(values[0]), SizeMB = long.Parse(values[1]), Formatted = values[2] == "formatted", FailingAttempts = int.Parse(values[3]), RefusedRequests = values.Length > 4 ? int.Parse(values[4]) : 0 });
                 }
             }
             m_listener = new TcpListener(IPAddress.Loopback, port);
@@ -135,11 +138,25 @@ namespace VrmServer
             {
                 case OpCode.CONF_SW_VERSION:
                 case OpCode.ConfigManagement_POST_Request:
+                    // STR_SPM_UPSTR_REQUEST_T: server address (4), then 64 zero bytes
+                    if (hdr.opCode == OpCode.ConfigManagement_POST_Request && request.read(new byte[68], 0, 68) < 68)
+                    {
+                        return (ushort)StatusCode.InvalidRequest;
+                    }
                     WriteString(reply, m_version);
                     return 0;
 
                 case OpCode.ISCSI_DISCOVERY_REQUEST:
                 case OpCode.ConfigManagement_GET_Request:
+                    if (hdr.opCode == OpCode.ConfigManagement_GET_Request && request.read(new byte[68], 0, 68) < 68)
+                    {
+                        return (ushort)StatusCode.InvalidRequest;
+                    }
+                    if (m_discoveryFailures > 0)
+                    {
+                        m_discoveryFailures--;
+                        return (ushort)StatusCode.InvalidRequest;
+                    }
                     WriteString(reply, DiscoveryXml());
                     return 0;
 
@@ -150,6 +167,11 @@ namespace VrmServer
                     request.read(ip, 0, 4);
                     request.readOctet();
                     byte lunId = request.readOctet();
+                    // BlockDeviceRequest: the block count (2) and block size (4) follow, and nothing else
+                    if (hdr.opCode != OpCode.ConfigManagement_GET_LunStatus && request.read(new byte[7], 0, 7) != 6)
+                    {
+                        return (ushort)StatusCode.InvalidRequest;
+                    }
                     Lun lun = Luns.FirstOrDefault(l => l.Id == lunId);
                     if (lun == null || (hdr.opCode != OpCode.CONF_FORMAT_FS_SPAN && !lun.Formatted))
                     {
@@ -157,6 +179,11 @@ namespace VrmServer
                     }
                     if (hdr.opCode == OpCode.CONF_FORMAT_FS_SPAN)
                     {
+                        if (lun.RefusedRequests > 0)
+                        {
+                            lun.RefusedRequests--;
+                            return (ushort)StatusCode.InvalidRequest;
+                        }
                         new Thread(() => Format(stream, lun)) { IsBackground = true }.Start();
                         return 0;
                     }
