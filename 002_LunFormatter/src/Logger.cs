@@ -190,7 +190,10 @@ namespace LunFormatter
                         m_logWriter = StreamWriter.Null;
                         retry = false;
                     }
-                    System.Threading.Thread.Sleep(500);
+                    else
+                    {
+                        System.Threading.Thread.Sleep(500);
+                    }
                 }
             }
         }

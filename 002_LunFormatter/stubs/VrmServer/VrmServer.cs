@@ -134,24 +134,21 @@ namespace VrmServer
         /// <summary>Writes the reply of one request; returns 0 or the status of a NACK.</summary>
         private ushort Answer(Stream stream, RcpHeader hdr, RcpInputStream request, RcpOutputStream reply)
         {
+            // STR_SPM_UPSTR_REQUEST_T of the POST and GET requests: server address (4), then 64 zero bytes
+            if ((hdr.opCode == OpCode.ConfigManagement_POST_Request || hdr.opCode == OpCode.ConfigManagement_GET_Request) && request.read(new byte[68], 0, 68) < 68)
+            {
+                return (ushort)StatusCode.InvalidRequest;
+            }
+
             switch (hdr.opCode)
             {
                 case OpCode.CONF_SW_VERSION:
                 case OpCode.ConfigManagement_POST_Request:
-                    // STR_SPM_UPSTR_REQUEST_T: server address (4), then 64 zero bytes
-                    if (hdr.opCode == OpCode.ConfigManagement_POST_Request && request.read(new byte[68], 0, 68) < 68)
-                    {
-                        return (ushort)StatusCode.InvalidRequest;
-                    }
                     WriteString(reply, m_version);
                     return 0;
 
                 case OpCode.ISCSI_DISCOVERY_REQUEST:
                 case OpCode.ConfigManagement_GET_Request:
-                    if (hdr.opCode == OpCode.ConfigManagement_GET_Request && request.read(new byte[68], 0, 68) < 68)
-                    {
-                        return (ushort)StatusCode.InvalidRequest;
-                    }
                     if (m_discoveryFailures > 0)
                     {
                         m_discoveryFailures--;
