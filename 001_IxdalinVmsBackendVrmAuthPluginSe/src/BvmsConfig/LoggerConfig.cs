@@ -13,7 +13,7 @@ namespace Ixdalin.Vms.Backend.VrmAuthPluginService.BvmsConfig
     public class LoggerConfig
     {
         #region Constants
-        private const string BVMSAuthPluingLog = "BVMSAuthPlugin.log";
+        private const string BVMSAuthPluginLog = "BVMSAuthPlugin.log";
         #endregion
 
         #region Public methods
@@ -49,11 +49,9 @@ namespace Ixdalin.Vms.Backend.VrmAuthPluginService.BvmsConfig
                 var roller = new RollingFileAppender();
                 roller.CountDirection = 1;
                 roller.AppendToFile = true;
-                roller.StaticLogFileName = false;
-                roller.StaticLogFileName = true;
                 roller.ImmediateFlush = true;
                 roller.StaticLogFileName = false;
-                roller.File = Path.Combine(loggingPath, BVMSAuthPluingLog);
+                roller.File = Path.Combine(loggingPath, BVMSAuthPluginLog);
                 roller.MaxSizeRollBackups = 20;
                 roller.RollingStyle = RollingFileAppender.RollingMode.Size;
                 roller.MaximumFileSize = "10MB";
