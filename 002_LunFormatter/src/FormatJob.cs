@@ -44,7 +44,7 @@ namespace LunFormatter
 
         private const int FORMAT_JOBS_PARALLEL = 4;
 
-        protected int m_activeFormateJobs;
+        protected int m_activeFormatJobs;
         protected int m_progressTotal;
         protected RcpClient m_rcpClient;
 
@@ -139,7 +139,7 @@ namespace LunFormatter
         protected void SendSWVersionRequest()
         {
             RcpOutputStream ros = new RcpOutputStream();
-            m_rcpClient.sendRequest(5000, (OpCode)OpCode.CONF_SW_VERSION, ros, new RcpCallback(RcppCB), null);
+            m_rcpClient.sendRequest(5000, OpCode.CONF_SW_VERSION, ros, new RcpCallback(RcppCB), null);
         }
 
 
@@ -220,7 +220,7 @@ namespace LunFormatter
         {
             if (m_formatQueue.Count > 0)
             {
-                m_activeFormateJobs++;
+                m_activeFormatJobs++;
                 StartFormat(m_formatQueue.Dequeue());
             }
         }
@@ -309,7 +309,7 @@ namespace LunFormatter
 
                     if ((status == 2 && procent == 100) || (status == 255))
                     {
-                        m_activeFormateJobs--;
+                        m_activeFormatJobs--;
                         if (status == 255)
                         {
                             Logger.log(Logger.LogType.Error, "Formatting job of LUN " + lunID + " has failed!");
@@ -319,7 +319,7 @@ namespace LunFormatter
                             m_lunsInProgress.Remove(lunID);
                         }
                         FormatNextLun();
-                        if ((m_activeFormateJobs == 0) && (m_formatQueue.Count == 0))
+                        if ((m_activeFormatJobs == 0) && (m_formatQueue.Count == 0))
                         {
                             CheckForRemainingLuns();
                         }
@@ -384,11 +384,11 @@ namespace LunFormatter
 
             if (opcode == CONF_FORMAT_FS_SPAN)
             {
-                m_activeFormateJobs--;
+                m_activeFormatJobs--;
                 IscsiVolume volume = obj as IscsiVolume;
                 Logger.log(Logger.LogType.Error, string.Format("Formatting LUN {0} cancelled.", volume.LunID));
                 FormatNextLun();
-                if ((m_activeFormateJobs == 0) && (m_formatQueue.Count == 0))
+                if ((m_activeFormatJobs == 0) && (m_formatQueue.Count == 0))
                 {
                     CheckForRemainingLuns();
                 }

@@ -101,7 +101,7 @@ namespace LunFormatter
         /// </summary>
         public static void EnableIscsiTarget()
         {
-            SetIsciTarget(true);
+            SetIscsiTarget(true);
         }
 
         /// <summary>
@@ -109,12 +109,12 @@ namespace LunFormatter
         /// </summary>
         public static void DisableIscsiTarget()
         {
-           SetIsciTarget(false);
+           SetIscsiTarget(false);
         }
         /// <summary>
         /// Enables or disables  the iSCSI target.
         /// </summary>
-        private static void SetIsciTarget(Boolean isEnabled)
+        private static void SetIscsiTarget(Boolean isEnabled)
         {
             string targetName = "TG0";
             Logger.log(Logger.LogType.Info, String.Format("Trying to set property 'Enable' of IscsiTarget with TargetName '{0}' to '{1}", targetName, isEnabled));

@@ -9,7 +9,7 @@ namespace LunFormatter
 {
     public class IscsiTarget
     {
-        private const int CONF_FORMAT_FS_SPAN = 0x9E60C30;
+        private const int CONF_FORMAT_FS_SPAN_STATUS = 0x9E60C30;
         protected string m_url;
         protected string m_name;
         protected List<IscsiVolume> m_volumes;
@@ -85,7 +85,7 @@ namespace LunFormatter
                 ros.writeUShort(0xffff); // NumBlocks
                 ros.write(s_BLOCKSIZE, 0, s_BLOCKSIZE.Length); // BlockSize
 
-                rcpClient.sendRequest(5000, (OpCode)CONF_FORMAT_FS_SPAN, ros, new RcpCallback(RcppLunStatusCB), volume);
+                rcpClient.sendRequest(5000, (OpCode)CONF_FORMAT_FS_SPAN_STATUS, ros, new RcpCallback(RcppLunStatusCB), volume);
                 retVal++;
             }
             return retVal;
@@ -93,7 +93,7 @@ namespace LunFormatter
 
         protected void RcppLunStatusCB(Object obj, RcpHeader hdr, RcpInputStream ris)
         {
-            if ((int)hdr.opCode == (int)CONF_FORMAT_FS_SPAN)
+            if ((int)hdr.opCode == CONF_FORMAT_FS_SPAN_STATUS)
             {
                 m_statusResponseCount++;
                 IscsiVolume volume = obj as IscsiVolume;
@@ -114,9 +114,9 @@ namespace LunFormatter
                 {
 
                     // see RemoteRequest.xsd type: BlockDeviceRequest
-                    byte[] blkSize = new byte[4];
-                    ris.read(blkSize, 0, blkSize.Length ); // IP address
-                    byte lunn = ris.readOctet(); // LunNumber
+                    byte[] ipAddress = new byte[4];
+                    ris.read(ipAddress, 0, ipAddress.Length ); // IP address
+                    ris.readOctet(); // LunNumber
                     byte lunoffs = ris.readOctet();  // LunOffset
                     volume.BlockCount = ris.readUShort(); // NumBlocks
                     byte[] blkSizeBytes = new byte[4];

@@ -146,7 +146,7 @@ namespace LunFormatter
         {
             try
             {
-                DirectoryInfo logDirectory = Directory.CreateDirectory(logFileLocation);
+                Directory.CreateDirectory(logFileLocation);
             }
             catch (Exception)
             {

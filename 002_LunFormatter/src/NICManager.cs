@@ -103,9 +103,9 @@ namespace LunFormatter
                     if (objMO["ServiceName"] != null)
                     {
 
-                        string vAdapterMC = objMO["ServiceName"].ToString();
-                        Console.WriteLine("  + ServiceName: " + vAdapterMC);
-                        if (vAdapterMC.LastIndexOf("loop") != -1)
+                        string vAdapterServiceName = objMO["ServiceName"].ToString();
+                        Console.WriteLine("  + ServiceName: " + vAdapterServiceName);
+                        if (vAdapterServiceName.LastIndexOf("loop") != -1)
                         {
                             Logger.log(Logger.LogType.Info, "Virtual NIC has been found.");
                             Process managesetip = new Process();
